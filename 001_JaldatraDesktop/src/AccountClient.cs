@@ -391,8 +391,8 @@ public sealed class AccountClient
         public override string ToString() => "CredentialState";
     }
     /// <summary>
-    /// The journal is read from the store, not from the caller's account. With no journal, a Read,
-    /// Recover, Resume or Revoke action returns "ded_none", and so does an account that already has
+    /// The journal is read from the store, not from the caller's account. With no journal, a Refresh,
+    /// Recover or Revoke action returns "ded_none", and so does an account that already has
     /// a dedicated origin. Any other action starts a claim in a known region, generating and saving
     /// the secrets before any request so that a retry reuses them.
     /// </summary>
@@ -401,13 +401,13 @@ public sealed class AccountClient
         var state = store.Read()?.DedicatedJournal?.Deserialize<CredentialState>();
         if (state is null)
         {
-            if (account.DedicatedOrigin is not null || action is DedicatedAction.Read or DedicatedAction.Recover or DedicatedAction.Resume or DedicatedAction.Revoke) return new("ded_none", null, false, false, false);
+            if (account.DedicatedOrigin is not null || action is DedicatedAction.Refresh or DedicatedAction.Recover or DedicatedAction.Revoke) return new("ded_none", null, false, false, false);
             if (!KnownRegion(claimRegion ?? "")) throw new ClientFailure("dedicated_location_required");
             state = new(account.AccountId, account.DeviceId ?? "", Secret(), Secret(), "claim", claimRegion!, 1, GrantRequest.New(true));
             SaveDedicated(account, state);
         }
         if (action == DedicatedAction.Revoke) return await RevokeDedicated(account, state);
-        if (action == DedicatedAction.Read)
+        if (action == DedicatedAction.Refresh)
         {
             // Sends only the credential commitment, with the session header. The view counts as
             // active only when the stage is "ready" and the server's region matches the journal;
@@ -517,7 +517,7 @@ public sealed class AccountClient
             Check(!result2.TryGetProperty("runtimeRevocation", out var empty) || empty.ValueKind == JsonValueKind.Null);
         }
         // The grant request is dropped once ready, and "provisioning" maps to "ded_preparing". The
-        // view's last flag is true only here and for a Read of a ready journal.
+        // view's last flag is true only here and for a Refresh of a ready journal.
         SaveDedicated(account, state with { Stage = "ready", Generation = generation2, Request = null });
         return new(stateText == "active" ? "ded_active" : stateText == "suspended" ? "ded_suspended" : "ded_preparing", state.Region, false, false, true);
     }

@@ -6,7 +6,6 @@
  * and RenderHero keeps the last drawn map state in drawnMap so it can skip redrawing. The update
  * flow stores the validated hash and version that RenderUpdate and InstallUpdate read.
  */
-using Jaldatra.Service.Contract;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;

@@ -5,7 +5,6 @@
  * call UpdateDedicated through Execute, which asks the account API and reloads the stored account
  * afterwards.
  */
-using Jaldatra.Service.Contract;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;

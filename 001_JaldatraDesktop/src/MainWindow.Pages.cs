@@ -7,7 +7,6 @@
  * sending the user to sign in, connect and disconnect, depending on the last status.
  */
 using Jaldatra.Desktop.Localization;
-using Jaldatra.Service.Contract;
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;

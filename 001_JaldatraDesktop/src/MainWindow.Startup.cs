@@ -5,7 +5,6 @@
  * handlers, and paints the language last. On load, status and catalog are queried together, rights
  * are read when a device exists, and only then does the one-second poll start.
  */
-using Jaldatra.Service.Contract;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;

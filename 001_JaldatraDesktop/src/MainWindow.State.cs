@@ -3,7 +3,6 @@
  * deactivation, closing to the tray unless quitting, and releasing timer, signal, tray icon and
  * HTTP client once closed.
  */
-using Jaldatra.Service.Contract;
 using System.ComponentModel;
 using System.Text.Json;
 using System.Windows;

@@ -7,7 +7,6 @@
  * and dedicatedView. Checkout handlers set returnedFromBilling, and the window's Activated handler
  * uses it to read rights again once the user comes back.
  */
-using Jaldatra.Service.Contract;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Pipes;

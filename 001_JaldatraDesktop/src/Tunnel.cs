@@ -1,7 +1,7 @@
 /*
  * Sends one JSON command to the local service over a named pipe and returns its parsed reply. Call
  * connects, then compares the pipe server's process id with the id the service control manager
- * reports for the running service, writes the request, reads until the server closes its end, and
+ * reports for the running service, writes the request line, reads the reply line, and
  * deserializes the text into ServiceReply. A failed connect, a pid mismatch, an oversized reply or
  * a null parse comes back as an "error" reply instead of throwing.
  */
@@ -28,6 +28,7 @@ public sealed record ServiceReply(string State, string Code, string? Region = nu
 
 internal static class TunnelService {
   private const string Name = "DradaToService";
+  private const string Pipe = "DradaTo.Service.v1";
   [DllImport("kernel32.dll")]
   private static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint pid);
   /// <summary>
@@ -64,10 +65,10 @@ internal static class TunnelService {
   private static extern bool QueryServiceStatusEx(ServiceHandle service, int level, out ServiceStatus status, int size, out int needed);
 
   public static async Task<ServiceReply> Call(string command, string? region = null, LocalAccount? account = null) {
-    // One token bounds connect, write and read together: 37 seconds for Stop, 15 for every other
-    // command.
-    var cts = new CancellationTokenSource(TimeSpan.FromSeconds(command == "Stop" ? 37 : 15));
-    using var pipe = new NamedPipeClientStream(".", Name, PipeDirection.InOut,
+    // One token bounds connect, write and read together: 37 seconds for disconnect, 15 for every
+    // other command.
+    var cts = new CancellationTokenSource(TimeSpan.FromSeconds(command == "disconnect" ? 37 : 15));
+    using var pipe = new NamedPipeClientStream(".", Pipe, PipeDirection.InOut,
       PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly,
       TokenImpersonationLevel.Impersonation);
     try {
@@ -79,35 +80,35 @@ internal static class TunnelService {
     // and the request is never sent.
     if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var pid) || pid != ServicePid())
       return new ServiceReply("error", "pipe_untrusted");
-    // A missing region is still sent, as JSON null.
-    var request = new Dictionary<string, object?> { ["command"] = command, ["install_token"] = Settings.InstallToken, ["region"] = region };
-    if (account is not null)
-      request["account"] = new Dictionary<string, string?> {
-        ["operation"] = account.Operation.ToString(),
-        ["username"] = account.Username,
-        ["code"] = account.Code,
-        ["current_password"] = account.CurrentPassword,
-        ["password"] = account.Password,
-        ["nonce"] = account.Nonce,
-        ["public_key"] = account.PublicKey,
-        ["signature"] = account.Signature
-      };
-    byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(request);
+    byte[] bytes = Request(command, region, account);
     await pipe.WriteAsync(bytes, cts.Token);
     // A 10 MiB reply buffer.
     var buffer = new byte[10 * 1024 * 1024];
     int count = 0;
     while (true) {
       int read = await pipe.ReadAsync(buffer.AsMemory(count), cts.Token);
-      // Zero bytes means the server closed its end and the reply is complete.
+      // Zero bytes means the server closed its end; the reply line ends with a newline.
       if (read == 0) break;
       count += read;
+      if (buffer.AsSpan(count - read, read).Contains((byte)'\n')) break;
       // A reply that fills the buffer exactly is rejected, since whether more data follows can't
       // be told.
       if (count == buffer.Length) return new ServiceReply("error", "too_large");
     }
     return JsonSerializer.Deserialize<ServiceReply>(Encoding.UTF8.GetString(buffer, 0, count), Options.Json)
            ?? new ServiceReply("error", "invalid_reply");
+  }
+  /// <summary>
+  /// One JSON object and a newline: version and command, and for connect the region and, once an
+  /// account is given, its id, device id and session token.
+  /// </summary>
+  internal static byte[] Request(string command, string? region, LocalAccount? account) {
+    var request = new Dictionary<string, object?> { ["version"] = 1, ["command"] = command };
+    if (command == "connect") request["region"] = region;
+    if (command == "connect" && account is not null) {
+      request["accountId"] = account.AccountId; request["deviceId"] = account.DeviceId; request["sessionToken"] = account.SessionToken;
+    }
+    return [.. JsonSerializer.SerializeToUtf8Bytes(request), (byte)'\n'];
   }
   private static uint ServicePid() {
     // 0x0001 is SC_MANAGER_CONNECT and 0x0004 is SERVICE_QUERY_STATUS, the least access a status

@@ -387,7 +387,7 @@ static class TunnelPipe
     /// Accepts only a flat object with unique, correctly typed keys and "version" equal to 1. The
     /// number of keys present then selects the command.
     /// </summary>
-    static Reply Command(ReadOnlyMemory<byte> bytes, string sid, TunnelSessions sessions)
+    internal static Reply Command(ReadOnlyMemory<byte> bytes, string sid, TunnelSessions sessions)
     {
         var invalid = new Reply("disconnected", "invalid_request");
         try
