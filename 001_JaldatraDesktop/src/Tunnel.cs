@@ -69,7 +69,7 @@ internal static class TunnelService {
     // other command.
     var cts = new CancellationTokenSource(TimeSpan.FromSeconds(command == "disconnect" ? 37 : 15));
     using var pipe = new NamedPipeClientStream(".", Pipe, PipeDirection.InOut,
-      PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly,
+      PipeOptions.Asynchronous,
       TokenImpersonationLevel.Impersonation);
     try {
       await pipe.ConnectAsync(TimeSpan.FromSeconds(3), cts.Token);
