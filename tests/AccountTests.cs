@@ -37,6 +37,8 @@ public sealed class AccountTests : IAsyncLifetime
         api.Services.GetRequiredService<ApiStore>().Accounts[account.AccountId].DedicatedRegion = "tokyo";
         Assert.Equal(new DedicatedView("ded_active", "tokyo", false, false, true), await client.Dedicated(account, DedicatedAction.Claim, "tokyo"));
         Assert.Equal(new DedicatedView("ded_active", "tokyo", false, false, true), await client.Dedicated(account, DedicatedAction.Refresh));
+        Assert.Equal(new DedicatedView("ded_active", "tokyo", false, false, true), await client.Dedicated(account, DedicatedAction.Claim));
+        Assert.Equal(new DedicatedView("ded_active", "tokyo", false, false, true), await client.Dedicated(account, DedicatedAction.Recover));
         Assert.Equal("ded_revoked", (await client.Dedicated(account, DedicatedAction.Revoke)).Message);
         Assert.Null(store.Read()!.DedicatedJournal);
         await client.Revoke(account);

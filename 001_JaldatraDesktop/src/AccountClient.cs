@@ -394,7 +394,8 @@ public sealed class AccountClient
     /// The journal is read from the store, not from the caller's account. With no journal, a Refresh,
     /// Recover or Revoke action returns "ded_none", and so does an account that already has
     /// a dedicated origin. Any other action starts a claim in a known region, generating and saving
-    /// the secrets before any request so that a retry reuses them.
+    /// the secrets before any request so that a retry reuses them. A ready journal holds no grant
+    /// request: a Claim of it reads like a Refresh, and a Recover starts the recover stage.
     /// </summary>
     public async Task<DedicatedView> Dedicated(LocalAccount account, DedicatedAction action, string? claimRegion = null)
     {
@@ -407,7 +408,7 @@ public sealed class AccountClient
             SaveDedicated(account, state);
         }
         if (action == DedicatedAction.Revoke) return await RevokeDedicated(account, state);
-        if (action == DedicatedAction.Refresh)
+        if (action == DedicatedAction.Refresh || action == DedicatedAction.Claim && state.Stage == "ready")
         {
             // Sends only the credential commitment, with the session header. The view counts as
             // active only when the stage is "ready" and the server's region matches the journal;
@@ -417,6 +418,8 @@ public sealed class AccountClient
             if (ready) SaveDedicated(account, state with { Generation = r.GetProperty("credentialGeneration").GetInt32() });
             return new(ready ? "ded_active" : "ded_pending", state.Region, false, false, ready);
         }
+        // Recovery's request key is saved before it is sent, so a retry repeats it.
+        if (state.Stage == "ready") { state = state with { Stage = "recover", Request = GrantRequest.New(false) }; SaveDedicated(account, state); }
         return await ResumeDedicated(account, state);
     }
     /// <summary>

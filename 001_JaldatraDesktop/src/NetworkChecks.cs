@@ -82,7 +82,7 @@ internal static class NetworkChecks
             // Any send or read exception, including the shared deadline firing, ends as
             // ip_unverified.
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
-            if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength is not > 0 and <= 1024) return new AddressCheck(null, "ip_unverified");
+            if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength is not (> 0 and <= 1024)) return new AddressCheck(null, "ip_unverified");
             return Validate(await response.Content.ReadAsByteArrayAsync(ct), challenge, family);
         }
         catch { return new AddressCheck(null, "ip_unverified"); }

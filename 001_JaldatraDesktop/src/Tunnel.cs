@@ -67,7 +67,7 @@ internal static class TunnelService {
   public static async Task<ServiceReply> Call(string command, string? region = null, LocalAccount? account = null) {
     // One token bounds connect, write and read together: 37 seconds for disconnect, 15 for every
     // other command.
-    var cts = new CancellationTokenSource(TimeSpan.FromSeconds(command == "disconnect" ? 37 : 15));
+    using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(command == "disconnect" ? 37 : 15));
     using var pipe = new NamedPipeClientStream(".", Pipe, PipeDirection.InOut,
       PipeOptions.Asynchronous,
       TokenImpersonationLevel.Impersonation);

@@ -167,7 +167,8 @@ public static class AccountApi
             if (!System.Text.RegularExpressions.Regex.IsMatch(challenge, "^[0-9a-f]{32}$")) return Fail(400, "invalid_request");
             var address = context.Connection.RemoteIpAddress!;
             if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
-            return Results.Json(new { schemaVersion = 1, challenge, family = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 4 : 6, address = address.ToString() });
+            // Sent with a stated length, which the desktop requires.
+            return Results.Bytes(JsonSerializer.SerializeToUtf8Bytes(new { schemaVersion = 1, challenge, family = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 4 : 6, address = address.ToString() }), "application/json");
         });
         MapDedicated(app, store);
     }
