@@ -306,13 +306,13 @@ public sealed class AccountClient
     /// </summary>
     internal static string DedicatedOperationId(string credential, string license, string purpose)
     {
-        var digest = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
+        var payload = JsonSerializer.SerializeToUtf8Bytes(new
         {
             credentialCommitment = Commitment("credential-commitment", credential),
             licenseCommitment = Commitment("redeemer-license-commitment", license),
             purpose
         });
-        var raw = BoundHash("runtime-revocation-operation", digest);
+        var raw = BoundHash("runtime-revocation-operation", payload);
         // Sets the upper nibble of byte 6 to 1000 and the top two bits of byte 8 to 10, which
         // marks a version-8 UUID with the RFC variant.
         raw[6] = (byte)((raw[6] & 0b0000_1111) | 0b1000_0000);
@@ -489,17 +489,17 @@ public sealed class AccountClient
             // five-minute window. The authorization must end within 72 hours and after the grant.
             // For example, a grant expiring in four minutes with 48 hours of authorization passes.
             Check(issued.GetProperty("schemaVersion").GetInt32() is 1 && Required(issued, "protocol") == "commitment_token_v1" && Required(issued, "purpose") == state.Stage && !issued.GetProperty("zeroKnowledgeClaimed").GetBoolean() && issued.GetProperty("licenseGeneration").GetInt32() > 0 && grant.StartsWith("dipg1.", StringComparison.Ordinal) && grant.Length is >= 80 and <= 2048 && Future(authorizedUntil, TimeSpan.FromHours(72)) > grantExpiry);
-            state = (state with { Request = state.Request with { Grant = grant, Expires = grantExpiry, AuthorizedUntil = authorizedUntil } });
+            state = state with { Request = state.Request with { Grant = grant, Expires = grantExpiry, AuthorizedUntil = authorizedUntil } };
             // Saved before redeeming, so an interrupted redeem is retried with this grant until it
             // expires.
             SaveDedicated(account, state);
         }
         // Redeem is sent without account or device headers. A claim expects credential generation
         // 1, and other stages expect the stored generation.
-        var result2 = await Send("v1/dedicated-ip/credentials/redeem", new { grant = state.Request.Grant, credential = state.Credential });
-        var generation2 = state.Stage == "claim" ? 1 : state.Generation;
-        var stateText = Required(result2, "state"); var privacy = result2.GetProperty("privacy");
-        Check(result2.GetProperty("schemaVersion").GetInt32() is 2 && Required(result2, "feature") == "dedicated_ip" && stateText is "active" or "provisioning" or "suspended" && result2.GetProperty("locationLocked").GetBoolean() && Region(result2.GetProperty("assignment")) == state.Region && result2.GetProperty("credentialGeneration").GetInt32() == generation2 && Required(result2, "authorizationExpiresAt") == state.Request.AuthorizedUntil && Required(privacy, "crowdAnonymity") == "single_credential_exit" && Required(privacy, "allocationLinkage") == "credential_commitment_separated" && Required(privacy, "credentialRecovery") == "device_secure_storage_required" && privacy.GetProperty("customerDisclosureRequired").GetBoolean() && !privacy.GetProperty("zeroKnowledgeClaimed").GetBoolean());
+        var redeemed = await Send("v1/dedicated-ip/credentials/redeem", new { grant = state.Request.Grant, credential = state.Credential });
+        var expectedGeneration = state.Stage == "claim" ? 1 : state.Generation;
+        var stateText = Required(redeemed, "state"); var privacy = redeemed.GetProperty("privacy");
+        Check(redeemed.GetProperty("schemaVersion").GetInt32() is 2 && Required(redeemed, "feature") == "dedicated_ip" && stateText is "active" or "provisioning" or "suspended" && redeemed.GetProperty("locationLocked").GetBoolean() && Region(redeemed.GetProperty("assignment")) == state.Region && redeemed.GetProperty("credentialGeneration").GetInt32() == expectedGeneration && Required(redeemed, "authorizationExpiresAt") == state.Request.AuthorizedUntil && Required(privacy, "crowdAnonymity") == "single_credential_exit" && Required(privacy, "allocationLinkage") == "credential_commitment_separated" && Required(privacy, "credentialRecovery") == "device_secure_storage_required" && privacy.GetProperty("customerDisclosureRequired").GetBoolean() && !privacy.GetProperty("zeroKnowledgeClaimed").GetBoolean());
         // Rechecks that the saved authorization end has not passed, since a saved grant can be
         // redeemed again after a delay.
         Future(state.Request.AuthorizedUntil!, TimeSpan.FromHours(72));
@@ -508,20 +508,20 @@ public sealed class AccountClient
         if (state.Stage == "claim")
         {
             var operationId = DedicatedOperationId(state.Credential, state.License, "claim");
-            if (!TerminalReceipt(result2.GetProperty("runtimeRevocation"), operationId))
+            if (!TerminalReceipt(redeemed.GetProperty("runtimeRevocation"), operationId))
             {
-                SaveDedicated(account, state with { Stage = "claim_receipt", Generation = generation2 });
+                SaveDedicated(account, state with { Stage = "claim_receipt", Generation = expectedGeneration });
                 return new("ded_pending", state.Region, false, false, false);
             }
         }
         else
         {
             // Redeems for any stage other than claim must carry no runtime revocation receipt.
-            Check(!result2.TryGetProperty("runtimeRevocation", out var empty) || empty.ValueKind == JsonValueKind.Null);
+            Check(!redeemed.TryGetProperty("runtimeRevocation", out var empty) || empty.ValueKind == JsonValueKind.Null);
         }
         // The grant request is dropped once ready, and "provisioning" maps to "ded_preparing". The
         // view's last flag is true only here and for a Refresh of a ready journal.
-        SaveDedicated(account, state with { Stage = "ready", Generation = generation2, Request = null });
+        SaveDedicated(account, state with { Stage = "ready", Generation = expectedGeneration, Request = null });
         return new(stateText == "active" ? "ded_active" : stateText == "suspended" ? "ded_suspended" : "ded_preparing", state.Region, false, false, true);
     }
     /// <summary>

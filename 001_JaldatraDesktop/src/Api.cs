@@ -74,9 +74,9 @@ internal sealed class ApiEndpointPool : DelegatingHandler
             // A non-zero exit or output over 4096 characters counts as having no mirror.
             if (process.ExitCode != 0 || output.Length > 4096) return PrimaryOnly();
             using var document = JsonDocument.Parse(output);
-            var document0 = document.RootElement;
-            var until = DateTimeOffset.FromUnixTimeMilliseconds(document0.GetProperty("until").GetInt64());
-            var origins = document0.GetProperty("origins").EnumerateArray()
+            var root = document.RootElement;
+            var until = DateTimeOffset.FromUnixTimeMilliseconds(root.GetProperty("until").GetInt64());
+            var origins = root.GetProperty("origins").EnumerateArray()
                 .Select(x => new Uri(x.GetString()!, UriKind.Absolute)).ToArray();
             // Requires exactly two origins, primary first, a second that passes AllowedSecondary,
             // and an expiry in the future but at most 16 minutes ahead; an expiry 20 minutes out
@@ -106,9 +106,7 @@ internal sealed class ApiEndpointPool : DelegatingHandler
         {
             if (current is null || current.Until <= DateTimeOffset.UtcNow)
             {
-                var discovered = await discover(token).ConfigureAwait(false);
-
-                current = discovered;
+                current = await discover(token).ConfigureAwait(false);
             }
             return current;
         }
