@@ -24,19 +24,19 @@ public partial class App : Application
         base.OnStartup(e);
         // The user's SID keys both named objects, so different users can each run their own
         // instance.
-        var account = System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value;
+        var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value;
         // Held for the life of the process, since ownership is taken at creation.
-        singleInstance = new System.Threading.Mutex(true, $@"Global\DradaTo.Windows.{account}", out var first);
+        singleInstance = new System.Threading.Mutex(true, $@"Global\DradaTo.Windows.{sid}", out var first);
         if (!first)
         {
             // If the first instance has not yet created its event, the second exits without
             // signalling.
-            try { using var signal = EventWaitHandle.OpenExisting($@"Local\DradaTo.Show.Windows.{account}"); signal.Set(); }
+            try { using var signal = EventWaitHandle.OpenExisting($@"Local\DradaTo.Show.Windows.{sid}"); signal.Set(); }
             catch (WaitHandleCannotBeOpenedException) { }
             Shutdown();
             return;
         }
-        new MainWindow(account).Show();
+        new MainWindow(sid).Show();
     }
     protected override void OnExit(ExitEventArgs e)
     {

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     /// Each asset is loaded once and then reused from this cache.
     /// </summary>
     readonly Dictionary<string,ImageSource> images = new();
-    MainWindow.Region[] locations = [];
+    Region[] locations = [];
     /// <summary>
     /// Non-null only while connected with code "ok" and a region id this client knows. In every
     /// other case the views fall back to the chosen region.

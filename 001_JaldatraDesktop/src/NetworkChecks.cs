@@ -121,7 +121,7 @@ internal static class NetworkChecks
             // Takes the first resolved address, whatever its family.
             IPAddress? destination = addresses.FirstOrDefault();
             if (destination is null) return null;
-            using var ping = new System.Net.NetworkInformation.Ping();
+            using var ping = new Ping();
             var replies = new List<double>();
             for (int attempt = 0; attempt < 6; attempt++)
             {

@@ -50,10 +50,10 @@ public sealed class SpeedTestCard : UserControl
         title.Text = T("speed_title") + (region.Length == 0 ? "" : " · " + T(region));
         run.Content = T(running ? "speed_running" : "speed_run"); run.IsEnabled = Ready;
         if (report is null) { results.Text = Ready || running ? "" : T("speed_connect_first"); return; }
-        var n = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         results.Text = string.Join(Environment.NewLine,
             T("dns") + ": " + T(report.DnsResolved ? "resolved" : "unresolved"),
             "IPv4: " + Address(report.IPv4), "IPv6: " + Address(report.IPv6),
-            speed is null || echo is null ? T("echo_unavailable") : $"{T("latency")} {speed.Latency.ToString("0", n)} ms · {T("jitter")} {speed.Jitter.ToString("0.0", n)} ms · {T("loss")} {echo.Loss.ToString("0.#", n)} %");
+            speed is null || echo is null ? T("echo_unavailable") : $"{T("latency")} {speed.Latency.ToString("0", culture)} ms · {T("jitter")} {speed.Jitter.ToString("0.0", culture)} ms · {T("loss")} {echo.Loss.ToString("0.#", culture)} %");
     }
 }
