@@ -83,7 +83,7 @@ sealed class TunnelService : ServiceBase
         sessions = new(true);
         // The Run task is kept but not awaited, so OnStart returns while the loop keeps accepting
         // connections.
-        server = TunnelPipe.Run(TunnelPipe.CreateServer("DradaTo.Service.v1"), stopping.Token, null, sessions);
+        server = TunnelPipe.Run(TunnelPipe.CreateServer(TunnelPipe.Name), stopping.Token, null, sessions);
     }
 
     /// <summary>
@@ -235,10 +235,10 @@ static class ServiceChecks
             {
                 // Identification level is enough for the server to read the client's SID in
                 // CallerSid.
-                using var socket = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
-                await socket.ConnectAsync(stop.Token);
-                await socket.WriteAsync(System.Text.Encoding.UTF8.GetBytes(item.Request + "\n"), stop.Token);
-                using var reader = new StreamReader(socket);
+                using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
+                await client.ConnectAsync(stop.Token);
+                await client.WriteAsync(System.Text.Encoding.UTF8.GetBytes(item.Request + "\n"), stop.Token);
+                using var reader = new StreamReader(client);
                 var response = await reader.ReadLineAsync(stop.Token) ?? throw new EndOfStreamException("No service reply for " + item.Expected);
                 using var document = JsonDocument.Parse(response);
                 if (document.RootElement.GetProperty("code").GetString() != item.Expected ||

@@ -155,10 +155,9 @@ internal sealed class TunnelSessions
     {
         lock (gate)
         {
-            var process = child;
             // Only the helper's input is closed. No disconnect is sent and the owner record is
             // kept.
-            process?.StandardInput.Close();
+            child?.StandardInput.Close();
         }
     }
     /// <summary>
