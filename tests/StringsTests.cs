@@ -6,7 +6,7 @@ namespace DradaTo.Tests;
 
 public class StringsTests
 {
-    static string Desktop([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "..", "001_JaldatraDesktop", "src");
+    static string Desktop([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "..", "src", "Jaldatra.Desktop");
     static IEnumerable<string> Literals(string text) => Regex.Matches(text, "\"([a-z][a-z0-9_-]*)\"").Select(m => m.Groups[1].Value);
     static string Between(string text, string start, string end) { var from = text.IndexOf(start) + start.Length; return text[from..text.IndexOf(end, from)]; }
 
